@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WITSync
+{
+	public partial class App : Application
+	{
+	}
+}
