@@ -9,7 +9,7 @@ using Microsoft.TeamFoundation.WorkItemTracking.Client;
 using Microsoft.TeamFoundation.Client;
 using System.Collections.Generic;
 using Galdevel.TeamFoundation.WorkItemQuery.Admin;
-using QueryItem = Galdevel.TeamFoundation.WorkItemQuery.Admin.QueryItem;
+using QueryItem = Microsoft.TeamFoundation.WorkItemTracking.Client.QueryItem;
 using System.Collections.ObjectModel;
 using System.Threading;
 using System.Collections;

@@ -13,12 +13,21 @@ namespace Microsoft.TeamFoundation.StandIn
 {
     /// <summary>
     /// The collection files of the stand-in server. File format (see README):
-    /// Collection(name, nextId) / GLOBALLISTS / GLOBALLIST(name) / LISTITEM(value);
+    /// Collection(name, nextId = the id the next new work item gets) / GLOBALLISTS / GLOBALLIST(name) / LISTITEM(value);
     /// Collection / LinkTypes / LinkType(ReferenceName, ForwardName, ReverseName, Topology);
-    /// Collection / Project(name, id, templateName) holding WORKITEMTYPES / WORKITEMTYPE (a type
-    /// definition as witd:WITD holds it), CATEGORIES / CATEGORY, Queries / Folder(name) /
-    /// Query(name, text = WIQL), Areas / Node(name), Iterations / Node(name) and
-    /// WorkItems / WorkItem(id, type, changed) / Field(refname, text = value), Link(type, target).
+    /// Collection / Project(name, id = GUID, templateName) holding
+    /// WORKITEMTYPES / WORKITEMTYPE (a type definition as witd:WITD holds it: FIELDS / FIELD(name,
+    /// refname, type) with REQUIRED and ALLOWEDVALUES (LISTITEM value, GLOBALLIST name) rules,
+    /// WORKFLOW / STATES / STATE(value) and TRANSITIONS, where the TRANSITION from "" gives a new
+    /// item's state and DEFAULTREASON; the system fields ID, Rev, Work Item Type, Team Project,
+    /// Changed Date, Title, State, Reason, Assigned To, Area Path, Iteration Path, Description and
+    /// History belong to every type),
+    /// CATEGORIES / CATEGORY(refname, name) / DEFAULTWORKITEMTYPE(name), WORKITEMTYPE(name),
+    /// Queries / Folder(name) (Team Queries, My Queries; folders nest) / Query(name, text = WIQL),
+    /// Areas / Node(name) and Iterations / Node(name), nested for child nodes (paths such as
+    /// Alpha\Iteration 1\Sprint 1; node URIs derive from the project id and the path), and
+    /// WorkItems / WorkItem(id, type, changed, rev) / Field(refname, text = value),
+    /// Link(type = link type reference name, target = work item id).
     /// </summary>
     public static class CollectionFiles
     {

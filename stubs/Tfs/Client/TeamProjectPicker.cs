@@ -1,0 +1,51 @@
+// Stand-in for the TFS client API (Microsoft.TeamFoundation.Client): a plain dialog that lists the
+// collections in the stand-in server's data folder.
+using System.Windows.Forms;
+using Microsoft.TeamFoundation.StandIn;
+
+namespace Microsoft.TeamFoundation.Client
+{
+    public enum TeamProjectPickerMode
+    {
+        NoProject,
+    }
+
+    public class TeamProjectPicker
+    {
+        public TeamProjectPicker(TeamProjectPickerMode mode, bool disableCollectionChange)
+        {
+        }
+
+        /// <summary>The chosen collection; null after Cancel.</summary>
+        public TfsTeamProjectCollection SelectedTeamProjectCollection { get; private set; }
+
+        public DialogResult ShowDialog()
+        {
+            SelectedTeamProjectCollection = null;
+            using (Form form = new Form())
+            {
+                form.Text = "Connect to Team Project Collection";
+                form.ClientSize = new System.Drawing.Size(360, 240);
+                form.FormBorderStyle = FormBorderStyle.FixedDialog;
+                form.StartPosition = FormStartPosition.CenterScreen;
+                form.MinimizeBox = form.MaximizeBox = false;
+                ListBox list = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
+                foreach (string name in CollectionFiles.Names())
+                    list.Items.Add(name);
+                Button connect = new Button { Text = "Connect", DialogResult = DialogResult.OK };
+                Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
+                FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };
+                buttons.Controls.AddRange(new Control[] { cancel, connect });
+                list.DoubleClick += (s, e) => { if (list.SelectedItem != null) form.DialogResult = DialogResult.OK; };
+                form.Controls.Add(list);
+                form.Controls.Add(buttons);
+                form.AcceptButton = connect;
+                form.CancelButton = cancel;
+                if (form.ShowDialog() != DialogResult.OK || list.SelectedItem == null)
+                    return DialogResult.Cancel;
+                SelectedTeamProjectCollection = new TfsTeamProjectCollection(TfsTeamProjectCollection.GetFullyQualifiedUriForName((string)list.SelectedItem));
+                return DialogResult.OK;
+            }
+        }
+    }
+}
