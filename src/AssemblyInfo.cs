@@ -22,6 +22,8 @@ using System.Runtime.InteropServices;
 
 [assembly: ComVisible(false)]
 
+[assembly: InternalsVisibleTo("WITSync.Tests")]
+
 //Die folgende GUID bestimmt die ID der Typbibliothek, wenn dieses Projekt für COM verfügbar gemacht wird
 [assembly: Guid("0d446841-c1d8-4f18-aeb2-cb97447a035a")]
 

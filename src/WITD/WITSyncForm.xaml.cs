@@ -504,7 +504,7 @@ namespace WITD
                 QueryCopyOptions Queries = Data.Queries;
                 TargetProjects = Data.TargetProjects;
                 string SourceProject = Data.SourceProject;
-                List<string> WitsToImport = Data.WitsToImport;
+                ArrayList WitsToImport = Data.WitsToImport;
                 #endregion
 
                 ProgressManager = new ImportProgress(Data.NumberOfOperations);
@@ -745,10 +745,10 @@ namespace WITD
                         /*************************** QUERIES *******************************/
                         if (!WITDs.ValidateOnly && Queries.IncludeQueries)
                         {
-                            if (Queries.Options != QueryOptions.Skip)
+                            if (Queries.RemoveQueries)
                             {
-                                // Any option other than Skip clears existing queries from the
-                                // target before the copy.
+                                // "Remove existing queries" (never set with Skip) clears existing
+                                // queries from the target before the copy.
                                 DeleteQueries(Data.TargetStore.Projects[TargetProject], ProgressManager);
                             }
                             CopyQueries(Data.SourceStore.Projects[SourceProject],
@@ -1341,12 +1341,12 @@ namespace WITD
             }
 
             WITDCopyOptions WITDs = new WITDCopyOptions();
+            WITDs.ValidateOnly = (bool)chkValidateOnly.IsChecked;
+            WITDs.IncludeWITDs = (bool)chkIncludeWITDs.IsChecked;
             if (chkValidateOnly.IsChecked == false)
             {
                 if (chkIncludeWITDs.IsChecked == true)
                 {
-                    WITDs.IncludeWITDs = (bool)chkIncludeWITDs.IsChecked;
-
                     #region WITs
                     if ((bool)rbOverwriteWIT.IsChecked) WITDs.Options = WITDOptions.Overwrite;
                     else if ((bool)rbRenameNewWIT.IsChecked) WITDs.Options = WITDOptions.RenameNew;
