@@ -85,6 +85,7 @@ namespace WITD
             
             // A new Process is made for each call, so it needs the stderr handler attached to it.
             WitCommand = new Process();
+            WitCommand.ErrorDataReceived += new DataReceivedEventHandler(ProcessError);
             WitCommand.Refresh();
 
             WitCommand.StartInfo = new ProcessStartInfo(command, commandLine);
