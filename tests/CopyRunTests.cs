@@ -197,6 +197,10 @@ namespace WITSync.Tests
             Assert.StartsWith("Log created at ", text);
             Assert.Contains(Logged, text);
             Assert.Empty(log.Results);
+            // A cancelled run cleans up twice; once the file is closed, nothing more is logged.
+            log.CleanupLog();
+            log.DoLog(Progress("Importing"));
+            Assert.Empty(log.Results);
         }
 
         [Fact]

@@ -59,6 +59,7 @@ namespace WITD
 				WriteLog(_results);
 				LogFile.Flush();
 				LogFile.Close();
+				LogFile = null;
 				_results.Clear();
 			}
 		}
