@@ -178,33 +178,10 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         }
     }
 
-    public sealed class WorkItemCollection : IEnumerable<WorkItem>
+    public sealed class WorkItemCollection : ItemList<WorkItem>
     {
-        private readonly List<WorkItem> items;
-
-        internal WorkItemCollection(List<WorkItem> items)
+        internal WorkItemCollection(List<WorkItem> items) : base(items)
         {
-            this.items = items;
-        }
-
-        public int Count
-        {
-            get { return items.Count; }
-        }
-
-        public WorkItem this[int index]
-        {
-            get { return items[index]; }
-        }
-
-        public IEnumerator<WorkItem> GetEnumerator()
-        {
-            return items.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

@@ -175,33 +175,10 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         public string Path { get; private set; }
     }
 
-    public sealed class NodeCollection : IEnumerable<Node>
+    public sealed class NodeCollection : ItemList<Node>
     {
-        private readonly List<Node> nodes;
-
-        internal NodeCollection(List<Node> nodes)
+        internal NodeCollection(List<Node> nodes) : base(nodes)
         {
-            this.nodes = nodes;
-        }
-
-        public int Count
-        {
-            get { return nodes.Count; }
-        }
-
-        public Node this[int index]
-        {
-            get { return nodes[index]; }
-        }
-
-        public IEnumerator<Node> GetEnumerator()
-        {
-            return nodes.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 
