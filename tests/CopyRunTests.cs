@@ -40,6 +40,9 @@ namespace WITSync.Tests
             XmlDocument def = new WorkItemTypeDef().RenameWITD(wit, "Bug_new_1", out msg);
             Gamma().WorkItemTypes.Import(def.InnerXml);
             Assert.Equal("", msg);
+            // The list's entry stays as it was for the next target.
+            Assert.Equal("Bug", wit.Name);
+            Assert.Contains("name=\"Bug\"", wit.Definition.OuterXml);
             WorkItemTypeCollection types = Gamma().WorkItemTypes;
             Assert.DoesNotContain("4 - Low", types["Bug"].Export(false).OuterXml);
             Assert.Contains("4 - Low", types["Bug_new_1"].Export(false).OuterXml);

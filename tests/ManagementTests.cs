@@ -232,6 +232,24 @@ namespace WITSync.Tests
         }
 
         [Fact]
+        public void GetAllWorkItems_ATypeNameContainingAllIsAFilter()
+        {
+            using (var server = new StandInServer())
+            {
+                WorkItemStore store = server.Store(Source);
+                Project alpha = store.Projects["Alpha"];
+                string message;
+                ImportableWIT bug = new ImportableWIT("Bug", alpha.WorkItemTypes["Bug"].Export(true));
+                alpha.WorkItemTypes.Import(new WorkItemTypeDef().RenameWITD(bug, "Allotment", out message).InnerXml);
+                WorkItem item = alpha.WorkItemTypes["Allotment"].NewWorkItem();
+                item.Title = "Allotment item";
+                item.Save();
+
+                Assert.Equal(item.Id.ToString(), Ids(WorkItemTypeDef.GetAllWorkItems(alpha, store, "Allotment,")));
+            }
+        }
+
+        [Fact]
         public void DestroyWorkItems_ThroughWitadminCommand_GoneAfterSync()
         {
             using (var server = new StandInServer())

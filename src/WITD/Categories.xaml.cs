@@ -316,12 +316,12 @@ namespace WITD
         }
 
         /// <summary>
-        /// Returns the reference name only while CategorySelected is set. On error it shows the
+        /// Returns the reference name of any non-empty category name. On error it shows the
         /// message and returns an empty string.
         /// </summary>
         private string GetRefName(string categoryName)
         {
-            if (CategorySelected)
+            if (!string.IsNullOrEmpty(categoryName))
             {
                 try
                 {

@@ -669,13 +669,12 @@ namespace WITD
                                                 case WITDOptions.RenameNew:
                                                     ProgressUpdate(ProgressManager, "Importing, renaming new wit", null, null, null, null, false);
                                                     {
-                                                        // The copy is renamed inside its XML before the
-                                                        // import, so it is added next to the existing type
-                                                        // instead of replacing it.
+                                                        // A renamed copy of the definition is imported, so it
+                                                        // is added next to the existing type and the list's
+                                                        // entry stays as is for the next target.
                                                         string strNewName = GetNewName(ImportableWorkItemType.Name, "_new_");
-                                                        ImportableWorkItemType.Name = strNewName;
-                                                        ImportableWorkItemType.Definition = RenameWITD(ImportableWorkItemType, strNewName, ProgressManager);
-                                                        Data.TargetStore.Projects[TargetProject].WorkItemTypes.Import(ImportableWorkItemType.Definition.InnerXml);
+                                                        XmlDocument renamedDefinition = RenameWITD(ImportableWorkItemType, strNewName, ProgressManager);
+                                                        Data.TargetStore.Projects[TargetProject].WorkItemTypes.Import(renamedDefinition.InnerXml);
                                                     }
                                                     break;
                                                 case WITDOptions.RenameOld:
@@ -2119,9 +2118,9 @@ namespace WITD
             // "<Wiql>" is six characters long, which is the offset used above to skip the opening
             // tag. The closing tags are then dropped, so only the WIQL text remains.
             queryText = queryText.Replace("</Wiql>", "").Replace("</WorkItemQuery>", "");
-            // XDocument.ToString writes '<' and '>' inside text as &lt; and &gt;. They are turned
-            // back so operators such as "<>" and ">=" reach the server as written.
-            queryText = queryText.Replace("&lt;", "<").Replace("&gt;", ">");
+            // XDocument.ToString writes '<', '>' and '&' inside text as &lt;, &gt; and &amp;. They
+            // are turned back, &amp; last, so the WIQL reaches the server as written.
+            queryText = queryText.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&amp;", "&");
 
             return queryText;
         }
@@ -2449,6 +2448,7 @@ namespace WITD
                     if (onDup.Options != QueryOptions.Skip)
                     {
                         wiqlAndWhere = NormalizeQuery(wiqlAndWhere);
+                        wiqlAndWhere = wiqlAndWhere.Replace(HierarchySource.Project.Name, QueryImporter.Project.Name);
                     }
 
                     switch (onDup.Options)

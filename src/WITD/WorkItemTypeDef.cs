@@ -149,9 +149,9 @@ namespace WITD
             }
 
             String wiqlCustom;
-            // Any filter text that contains "All" selects every type, including a type name such
-            // as "AllTasks".
-            if (filters.Contains("All"))
+            // The filter "All" (every type checked) selects every type; any other text is a
+            // comma-separated list of type names.
+            if (filters == "All")
             {
                 wiqlCustom = String.Format(@"SELECT [System.Id], [System.WorkItemType], [System.Title], [System.AssignedTo], [System.State] 
                               FROM WorkItems WHERE [System.TeamProject] = {0} ORDER BY [System.Id]", "'" + sourceProject.Name.Replace("'", "''") + "'");
@@ -349,9 +349,9 @@ namespace WITD
 
         public XmlDocument RenameWITD(ImportableWIT wit, string newName, out string message) //individual WIT import and renaming
         {
-            // The definition document is changed in place, so the caller's ImportableWIT sees the
-            // new name too.
-            XmlDocument doc = wit.Definition;
+            // A copy of the definition is renamed and returned; the caller's ImportableWIT keeps
+            // its name and definition.
+            XmlDocument doc = (XmlDocument)wit.Definition.Clone();
 
             message = "";
             //find the name of the wit
