@@ -23,10 +23,7 @@ namespace WITD
             InitializeComponent();
             new WindowInteropHelper(this).EnsureHandle();
 
-            if (parent != null)
-            {
-                parent.Closed += Parent_Closed;
-            }
+            parent.Closed += Parent_Closed;
         }
 
         private void Parent_Closed(object sender, EventArgs e)

@@ -12,8 +12,6 @@ namespace WitAdminStandIn
 {
     public static class Program
     {
-        private const StringComparison NameComparison = StringComparison.OrdinalIgnoreCase;
-
         // The options each command needs; /noprompt is allowed with every command.
         private static readonly Dictionary<string, string[]> Commands = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
         {
@@ -72,7 +70,7 @@ namespace WitAdminStandIn
             var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string arg in args.Skip(1))
             {
-                if (string.Equals(arg, "/noprompt", NameComparison))
+                if (string.Equals(arg, "/noprompt", StringComparison.OrdinalIgnoreCase))
                     continue;
                 int colon = arg.IndexOf(':');
                 string name = arg.StartsWith("/") && colon > 1 ? arg.Substring(1, colon - 1) : null;
@@ -120,41 +118,41 @@ namespace WitAdminStandIn
 
         private static void DestroyWitd(XDocument doc, string projectName, string typeName)
         {
-            XElement project = FindProject(doc, projectName);
+            XElement project = Xml.Project(doc, projectName);
             XElement type = FindType(project, typeName);
-            string name = (string)type.Attribute("name");
-            foreach (XElement category in Kids(project, "CATEGORIES", "CATEGORY"))
-                if (Kids(category, "DEFAULTWORKITEMTYPE").Concat(Kids(category, "WORKITEMTYPE")).Any(e => NameIs(e, name)))
-                    throw new InvalidOperationException("The work item type " + name + " cannot be destroyed: the category " + (string)category.Attribute("name") + " of project " + (string)project.Attribute("name") + " names it.");
+            string name = Xml.Attr(type, "name");
+            foreach (XElement category in Xml.Kids(Xml.Kid(project, "CATEGORIES"), "CATEGORY"))
+                if (Xml.Kids(category, "DEFAULTWORKITEMTYPE").Concat(Xml.Kids(category, "WORKITEMTYPE")).Any(e => Xml.NameIs(e, name)))
+                    throw new InvalidOperationException("The work item type " + name + " cannot be destroyed: the category " + Xml.Attr(category, "name") + " of project " + Xml.Attr(project, "name") + " names it.");
 
-            List<XElement> items = Kids(project, "WorkItems", "WorkItem").Where(w => string.Equals((string)w.Attribute("type"), name, NameComparison)).ToList();
+            List<XElement> items = WorkItems(project).Where(w => Xml.Same(Xml.Attr(w, "type"), name)).ToList();
             RemoveWorkItems(doc, items);
             type.Remove();
         }
 
         private static void RenameWitd(XDocument doc, string projectName, string typeName, string newName)
         {
-            XElement project = FindProject(doc, projectName);
+            XElement project = Xml.Project(doc, projectName);
             XElement type = FindType(project, typeName);
-            string oldName = (string)type.Attribute("name");
-            if (Kids(project, "WORKITEMTYPES", "WORKITEMTYPE").Any(t => t != type && NameIs(t, newName)))
-                throw new InvalidOperationException("The work item type " + newName + " already exists in project " + (string)project.Attribute("name") + ".");
+            string oldName = Xml.Attr(type, "name");
+            if (Xml.Kids(Xml.Kid(project, "WORKITEMTYPES"), "WORKITEMTYPE").Any(t => t != type && Xml.NameIs(t, newName)))
+                throw new InvalidOperationException("The work item type " + newName + " already exists in project " + Xml.Attr(project, "name") + ".");
 
             type.SetAttributeValue("name", newName);
-            foreach (XElement item in Kids(project, "WorkItems", "WorkItem").Where(w => string.Equals((string)w.Attribute("type"), oldName, NameComparison)))
+            foreach (XElement item in WorkItems(project).Where(w => Xml.Same(Xml.Attr(w, "type"), oldName)))
             {
                 item.SetAttributeValue("type", newName);
-                foreach (XElement field in Kids(item, "Field").Where(f => (string)f.Attribute("refname") == "System.WorkItemType"))
+                foreach (XElement field in Xml.Kids(item, "Field").Where(f => Xml.Attr(f, "refname") == "System.WorkItemType"))
                     field.Value = newName;
             }
-            foreach (XElement category in Kids(project, "CATEGORIES", "CATEGORY"))
-                foreach (XElement entry in Kids(category, "DEFAULTWORKITEMTYPE").Concat(Kids(category, "WORKITEMTYPE")).Where(e => NameIs(e, oldName)))
+            foreach (XElement category in Xml.Kids(Xml.Kid(project, "CATEGORIES"), "CATEGORY"))
+                foreach (XElement entry in Xml.Kids(category, "DEFAULTWORKITEMTYPE").Concat(Xml.Kids(category, "WORKITEMTYPE")).Where(e => Xml.NameIs(e, oldName)))
                     entry.SetAttributeValue("name", newName);
         }
 
         private static void DeleteLinkType(XDocument doc, string referenceName)
         {
-            XElement linkType = Kids(doc.Root, "LinkTypes", "LinkType").FirstOrDefault(l => string.Equals((string)l.Attribute("ReferenceName"), referenceName, NameComparison));
+            XElement linkType = Xml.Kids(Xml.Kid(doc.Root, "LinkTypes"), "LinkType").FirstOrDefault(l => Xml.Same(Xml.Attr(l, "ReferenceName"), referenceName));
             if (linkType == null)
                 throw new InvalidOperationException("The link type " + referenceName + " does not exist.");
             linkType.Remove();
@@ -162,7 +160,7 @@ namespace WitAdminStandIn
 
         private static void DestroyWorkItems(XDocument doc, List<int> ids)
         {
-            List<XElement> all = doc.Root.Elements().Where(e => e.Name.LocalName == "Project").SelectMany(p => Kids(p, "WorkItems", "WorkItem")).ToList();
+            List<XElement> all = Xml.Kids(doc.Root, "Project").SelectMany(WorkItems).ToList();
             List<int> unknown = ids.Where(id => !all.Any(w => IdOf(w) == id)).ToList();
             if (unknown.Count > 0)
                 throw new InvalidOperationException("Work item " + string.Join(", ", unknown) + " does not exist.");
@@ -177,37 +175,20 @@ namespace WitAdminStandIn
             HashSet<string> ids = new HashSet<string>(items.Select(w => IdOf(w).ToString()));
             foreach (XElement item in items)
                 item.Remove();
-            doc.Root.Descendants().Where(e => e.Name.LocalName == "Link" && ids.Contains(((string)e.Attribute("target") ?? "").Trim())).Remove();
-        }
-
-        private static XElement FindProject(XDocument doc, string projectName)
-        {
-            XElement project = doc.Root.Elements().FirstOrDefault(e => e.Name.LocalName == "Project" && NameIs(e, projectName));
-            if (project == null)
-                throw new InvalidOperationException("The team project " + projectName + " does not exist in the collection.");
-            return project;
+            doc.Root.Descendants().Where(e => e.Name.LocalName == "Link" && ids.Contains(Xml.Attr(e, "target"))).Remove();
         }
 
         private static XElement FindType(XElement project, string typeName)
         {
-            XElement type = Kids(project, "WORKITEMTYPES", "WORKITEMTYPE").FirstOrDefault(t => NameIs(t, typeName));
+            XElement type = Xml.Kids(Xml.Kid(project, "WORKITEMTYPES"), "WORKITEMTYPE").FirstOrDefault(t => Xml.NameIs(t, typeName));
             if (type == null)
-                throw new InvalidOperationException("The work item type " + typeName + " does not exist in project " + (string)project.Attribute("name") + ".");
+                throw new InvalidOperationException("The work item type " + typeName + " does not exist in project " + Xml.Attr(project, "name") + ".");
             return type;
         }
 
-        /// <summary>The elements reached by following the path of local names from parent.</summary>
-        private static IEnumerable<XElement> Kids(XElement parent, params string[] path)
+        private static IEnumerable<XElement> WorkItems(XElement project)
         {
-            IEnumerable<XElement> current = new[] { parent };
-            foreach (string name in path)
-                current = current.SelectMany(e => e.Elements().Where(c => c.Name.LocalName == name));
-            return current;
-        }
-
-        private static bool NameIs(XElement element, string name)
-        {
-            return string.Equals(((string)element.Attribute("name") ?? "").Trim(), name.Trim(), NameComparison);
+            return Xml.Kids(Xml.Kid(project, "WorkItems"), "WorkItem");
         }
 
         private static int IdOf(XElement workItem)

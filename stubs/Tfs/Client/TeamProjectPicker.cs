@@ -1,5 +1,8 @@
 // Stand-in for the TFS client API (Microsoft.TeamFoundation.Client): a plain dialog that lists the
 // collections in the stand-in server's data folder.
+using System;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Microsoft.TeamFoundation.StandIn;
 
@@ -22,6 +25,17 @@ namespace Microsoft.TeamFoundation.Client
         public DialogResult ShowDialog()
         {
             SelectedTeamProjectCollection = null;
+            string[] names;
+            try
+            {
+                names = CollectionFiles.Names().ToArray();
+            }
+            catch (Exception ex) when (ex is InvalidOperationException || ex is DirectoryNotFoundException)
+            {
+                // No data folder: the reason is shown and the picker answers Cancel, as a real picker would.
+                MessageBox.Show(ex.Message, "Connect to Team Project Collection", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return DialogResult.Cancel;
+            }
             using (Form form = new Form())
             {
                 form.Text = "Connect to Team Project Collection";
@@ -30,8 +44,7 @@ namespace Microsoft.TeamFoundation.Client
                 form.StartPosition = FormStartPosition.CenterScreen;
                 form.MinimizeBox = form.MaximizeBox = false;
                 ListBox list = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
-                foreach (string name in CollectionFiles.Names())
-                    list.Items.Add(name);
+                list.Items.AddRange(names);
                 Button connect = new Button { Text = "Connect", DialogResult = DialogResult.OK };
                 Button cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
                 FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };

@@ -45,15 +45,6 @@ namespace Microsoft.TeamFoundation.Server
             return Xml.ToXmlDocument(new XElement("Nodes", nodeUris.Select(u => NodeXml(Find(doc, u), childNodes)))).DocumentElement;
         }
 
-        public NodeInfo GetNodeFromPath(string nodePath)
-        {
-            string path = "\\" + (nodePath ?? "").Trim().TrimStart('\\');
-            ClassificationNode node = Classification.All(CollectionFiles.Load(collection)).FirstOrDefault(n => Xml.Same(n.StructurePath, path));
-            if (node == null)
-                throw new ArgumentException("The classification node " + nodePath + " does not exist.");
-            return Info(node);
-        }
-
         public string CreateNode(string nodeName, string parentNodeUri)
         {
             if (string.IsNullOrWhiteSpace(nodeName) || nodeName.IndexOfAny(new[] { '\\', '/' }) >= 0)
@@ -111,8 +102,7 @@ namespace Microsoft.TeamFoundation.Server
         {
             return new NodeInfo
             {
-                Uri = node.Uri, Name = node.Name, Path = node.StructurePath, ParentUri = node.ParentUri,
-                ProjectUri = Classification.ProjectUri(node.Project), StructureType = StructureType(node),
+                Uri = node.Uri, Path = node.StructurePath, StructureType = StructureType(node),
             };
         }
 

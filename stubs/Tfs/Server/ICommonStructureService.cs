@@ -19,9 +19,6 @@ namespace Microsoft.TeamFoundation.Server
         /// </summary>
         XmlElement GetNodesXml(string[] nodeUris, bool childNodes);
 
-        /// <summary>Finds a node by its path, as in \Project\Iteration\Iteration 1.</summary>
-        NodeInfo GetNodeFromPath(string nodePath);
-
         /// <summary>Creates a child node and returns its URI.</summary>
         string CreateNode(string nodeName, string parentNodeUri);
 
@@ -31,8 +28,6 @@ namespace Microsoft.TeamFoundation.Server
 
     public class ProjectProperty
     {
-        public ProjectProperty() { }
-
         public ProjectProperty(string name, string value)
         {
             Name = name;
@@ -48,13 +43,7 @@ namespace Microsoft.TeamFoundation.Server
     {
         public string Uri { get; set; }
 
-        public string Name { get; set; }
-
         public string Path { get; set; }
-
-        public string ParentUri { get; set; }
-
-        public string ProjectUri { get; set; }
 
         public string StructureType { get; set; }
     }

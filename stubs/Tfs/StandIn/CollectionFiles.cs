@@ -62,6 +62,8 @@ namespace Microsoft.TeamFoundation.StandIn
 
         public static IEnumerable<string> Names()
         {
+            if (!Directory.Exists(DataFolder))
+                throw new DirectoryNotFoundException("The folder " + DataFolder + " that the environment variable " + DataFolderVariable + " names does not exist.");
             return Directory.GetFiles(DataFolder, "*.xml").Select(f => Path.GetFileNameWithoutExtension(f)).OrderBy(n => n);
         }
 

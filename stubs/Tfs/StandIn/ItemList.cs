@@ -14,11 +14,6 @@ namespace Microsoft.TeamFoundation.StandIn
             this.items = items;
         }
 
-        public int Count
-        {
-            get { return items.Count; }
-        }
-
         public T this[int index]
         {
             get { return items[index]; }

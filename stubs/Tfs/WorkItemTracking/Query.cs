@@ -39,10 +39,10 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             return new WorkItemCollection(Run());
         }
 
-        /// <summary>A flat query: one top-level row (SourceId 0) per work item.</summary>
+        /// <summary>A flat query: one top-level row per work item.</summary>
         public WorkItemLinkInfo[] RunLinkQuery()
         {
-            return Run().Select(w => new WorkItemLinkInfo(0, w.Id)).ToArray();
+            return Run().Select(w => new WorkItemLinkInfo(w.Id)).ToArray();
         }
 
         private List<WorkItem> Run()
@@ -187,13 +187,10 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
     public struct WorkItemLinkInfo
     {
-        internal WorkItemLinkInfo(int sourceId, int targetId) : this()
+        internal WorkItemLinkInfo(int targetId) : this()
         {
-            SourceId = sourceId;
             TargetId = targetId;
         }
-
-        public int SourceId { get; private set; }
 
         public int TargetId { get; private set; }
     }

@@ -63,7 +63,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             ChangedDate = (DateTime?)element.Attribute("changed") ?? DateTime.MinValue;
             foreach (XElement field in Xml.Kids(element, "Field"))
                 values[Xml.Attr(field, "refname")] = field.Value;
-            links.AddRange(Xml.Kids(element, "Link").Select(l => new WorkItemLink(Id, int.Parse(Xml.Attr(l, "target"), CultureInfo.InvariantCulture), Xml.Attr(l, "type"))));
+            links.AddRange(Xml.Kids(element, "Link").Select(l => new WorkItemLink(int.Parse(Xml.Attr(l, "target"), CultureInfo.InvariantCulture), Xml.Attr(l, "type"))));
         }
 
         public int Id { get; private set; }
@@ -371,14 +371,11 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
     public sealed class WorkItemLink
     {
-        internal WorkItemLink(int sourceId, int targetId, string type)
+        internal WorkItemLink(int targetId, string type)
         {
-            SourceId = sourceId;
             TargetId = targetId;
             Type = type;
         }
-
-        public int SourceId { get; private set; }
 
         public int TargetId { get; private set; }
 
@@ -396,11 +393,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         {
             this.links = links;
             this.removed = removed;
-        }
-
-        public int Count
-        {
-            get { return links.Count; }
         }
 
         public void Remove(WorkItemLink link)

@@ -25,11 +25,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             get { return Xml.Kids(Xml.Kid(project.Element, "WORKITEMTYPES"), "WORKITEMTYPE"); }
         }
 
-        public int Count
-        {
-            get { return Definitions.Count(); }
-        }
-
         /// <summary>The type of that name; an unknown name throws WorkItemTypeDeniedOrNotExistException.</summary>
         public WorkItemType this[string typeName]
         {
