@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using Microsoft.TeamFoundation.StandIn;
+using Microsoft.TeamFoundation.WorkItemTracking.Client;
 
 namespace WitAdminStandIn
 {
@@ -121,11 +122,11 @@ namespace WitAdminStandIn
             XElement project = Xml.Project(doc, projectName);
             XElement type = FindType(project, typeName);
             string name = Xml.Attr(type, "name");
-            foreach (XElement category in Xml.Kids(Xml.Kid(project, "CATEGORIES"), "CATEGORY"))
+            foreach (XElement category in CategoryCollection.Elements(project))
                 if (Xml.Kids(category, "DEFAULTWORKITEMTYPE").Concat(Xml.Kids(category, "WORKITEMTYPE")).Any(e => Xml.NameIs(e, name)))
                     throw new InvalidOperationException("The work item type " + name + " cannot be destroyed: the category " + Xml.Attr(category, "name") + " of project " + Xml.Attr(project, "name") + " names it.");
 
-            List<XElement> items = WorkItems(project).Where(w => Xml.Same(Xml.Attr(w, "type"), name)).ToList();
+            List<XElement> items = Xml.WorkItems(project).Where(w => Xml.Same(Xml.Attr(w, "type"), name)).ToList();
             RemoveWorkItems(doc, items);
             type.Remove();
         }
@@ -135,17 +136,17 @@ namespace WitAdminStandIn
             XElement project = Xml.Project(doc, projectName);
             XElement type = FindType(project, typeName);
             string oldName = Xml.Attr(type, "name");
-            if (Xml.Kids(Xml.Kid(project, "WORKITEMTYPES"), "WORKITEMTYPE").Any(t => t != type && Xml.NameIs(t, newName)))
+            if (WorkItemTypeCollection.Definitions(project).Any(t => t != type && Xml.NameIs(t, newName)))
                 throw new InvalidOperationException("The work item type " + newName + " already exists in project " + Xml.Attr(project, "name") + ".");
 
             type.SetAttributeValue("name", newName);
-            foreach (XElement item in WorkItems(project).Where(w => Xml.Same(Xml.Attr(w, "type"), oldName)))
+            foreach (XElement item in Xml.WorkItems(project).Where(w => Xml.Same(Xml.Attr(w, "type"), oldName)))
             {
                 item.SetAttributeValue("type", newName);
                 foreach (XElement field in Xml.Kids(item, "Field").Where(f => Xml.Attr(f, "refname") == "System.WorkItemType"))
                     field.Value = newName;
             }
-            foreach (XElement category in Xml.Kids(Xml.Kid(project, "CATEGORIES"), "CATEGORY"))
+            foreach (XElement category in CategoryCollection.Elements(project))
                 foreach (XElement entry in Xml.Kids(category, "DEFAULTWORKITEMTYPE").Concat(Xml.Kids(category, "WORKITEMTYPE")).Where(e => Xml.NameIs(e, oldName)))
                     entry.SetAttributeValue("name", newName);
         }
@@ -160,7 +161,7 @@ namespace WitAdminStandIn
 
         private static void DestroyWorkItems(XDocument doc, List<int> ids)
         {
-            List<XElement> all = Xml.Kids(doc.Root, "Project").SelectMany(WorkItems).ToList();
+            List<XElement> all = Xml.Kids(doc.Root, "Project").SelectMany(Xml.WorkItems).ToList();
             List<int> unknown = ids.Where(id => !all.Any(w => IdOf(w) == id)).ToList();
             if (unknown.Count > 0)
                 throw new InvalidOperationException("Work item " + string.Join(", ", unknown) + " does not exist.");
@@ -180,15 +181,10 @@ namespace WitAdminStandIn
 
         private static XElement FindType(XElement project, string typeName)
         {
-            XElement type = Xml.Kids(Xml.Kid(project, "WORKITEMTYPES"), "WORKITEMTYPE").FirstOrDefault(t => Xml.NameIs(t, typeName));
+            XElement type = WorkItemTypeCollection.Definitions(project).FirstOrDefault(t => Xml.NameIs(t, typeName));
             if (type == null)
                 throw new InvalidOperationException("The work item type " + typeName + " does not exist in project " + Xml.Attr(project, "name") + ".");
             return type;
-        }
-
-        private static IEnumerable<XElement> WorkItems(XElement project)
-        {
-            return Xml.Kids(Xml.Kid(project, "WorkItems"), "WorkItem");
         }
 
         private static int IdOf(XElement workItem)

@@ -74,7 +74,7 @@ namespace Microsoft.TeamFoundation.Server
                         throw new ArgumentException("Work items under " + node.StructurePath + " cannot be moved to " + target.StructurePath + ".");
                     string field = node.Iteration ? "System.IterationPath" : "System.AreaPath";
                     string path = node.ItemPath;
-                    foreach (XElement value in Xml.Kids(Xml.Kid(node.Project, "WorkItems"), "WorkItem").SelectMany(w => Xml.Kids(w, "Field"))
+                    foreach (XElement value in Xml.WorkItems(node.Project).SelectMany(w => Xml.Kids(w, "Field"))
                         .Where(f => Xml.Attr(f, "refname") == field && (Xml.Same(f.Value, path) || f.Value.Trim().StartsWith(path + "\\", StringComparison.OrdinalIgnoreCase))))
                         value.Value = target.ItemPath;
                     node.Element.Remove();

@@ -46,6 +46,12 @@ namespace Microsoft.TeamFoundation.StandIn
             return Same(Attr(element, "name"), name);
         }
 
+        /// <summary>The project's work items: its WorkItems / WorkItem elements.</summary>
+        public static IEnumerable<XElement> WorkItems(XElement project)
+        {
+            return Kids(Kid(project, "WorkItems"), "WorkItem");
+        }
+
         public static XElement Project(XDocument doc, string name)
         {
             XElement project = Kids(doc.Root, "Project").FirstOrDefault(p => NameIs(p, name));

@@ -72,7 +72,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             project.Store.Change(doc =>
             {
                 XElement target = Xml.Project(doc, project.Name);
-                List<string> types = Xml.Kids(Xml.Kid(target, "WORKITEMTYPES"), "WORKITEMTYPE").Select(t => Xml.Attr(t, "name")).ToList();
+                List<string> types = WorkItemTypeCollection.Definitions(target).Select(t => Xml.Attr(t, "name")).ToList();
                 foreach (XElement category in imported)
                 {
                     string name = Xml.Attr(category, "name");

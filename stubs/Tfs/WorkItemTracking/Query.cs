@@ -49,7 +49,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         {
             List<WorkItem> items = new List<WorkItem>();
             foreach (XElement project in Xml.Kids(CollectionFiles.Load(store.CollectionName).Root, "Project"))
-                foreach (XElement element in Xml.Kids(Xml.Kid(project, "WorkItems"), "WorkItem"))
+                foreach (XElement element in Xml.WorkItems(project))
                 {
                     WorkItem item = new WorkItem(store, Xml.Attr(project, "name"), element);
                     if (conditions.All(c => c.Value.Any(v => Xml.Same(v, item.Text(c.Key)))))

@@ -143,7 +143,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 XElement element;
                 if (id == 0)
                 {
-                    int last = Xml.Kids(doc.Root, "Project").SelectMany(p => Xml.Kids(Xml.Kid(p, "WorkItems"), "WorkItem")).Select(w => (int?)w.Attribute("id") ?? 0).DefaultIfEmpty(0).Max();
+                    int last = Xml.Kids(doc.Root, "Project").SelectMany(Xml.WorkItems).Select(w => (int?)w.Attribute("id") ?? 0).DefaultIfEmpty(0).Max();
                     id = Math.Max((int?)doc.Root.Attribute("nextId") ?? 1, last + 1);
                     doc.Root.SetAttributeValue("nextId", id + 1);
                     items.Add(element = new XElement("WorkItem", new XAttribute("id", id), new XAttribute("type", typeName)));

@@ -65,7 +65,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         public WorkItem GetWorkItem(int id)
         {
             foreach (XElement project in Xml.Kids(CollectionFiles.Load(CollectionName).Root, "Project"))
-                foreach (XElement item in Xml.Kids(Xml.Kid(project, "WorkItems"), "WorkItem"))
+                foreach (XElement item in Xml.WorkItems(project))
                     if (Xml.Attr(item, "id") == id.ToString())
                         return new WorkItem(this, Xml.Attr(project, "name"), item);
             throw new ArgumentException("The work item " + id + " does not exist, or you do not have permission to read it.");

@@ -20,9 +20,10 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             this.project = project;
         }
 
-        private IEnumerable<XElement> Definitions
+        /// <summary>The project's WORKITEMTYPES / WORKITEMTYPE elements.</summary>
+        internal static IEnumerable<XElement> Definitions(XElement project)
         {
-            get { return Xml.Kids(Xml.Kid(project.Element, "WORKITEMTYPES"), "WORKITEMTYPE"); }
+            return Xml.Kids(Xml.Kid(project, "WORKITEMTYPES"), "WORKITEMTYPE");
         }
 
         /// <summary>The type of that name; an unknown name throws WorkItemTypeDeniedOrNotExistException.</summary>
@@ -30,7 +31,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         {
             get
             {
-                XElement definition = Definitions.FirstOrDefault(t => Xml.NameIs(t, typeName));
+                XElement definition = Definitions(project.Element).FirstOrDefault(t => Xml.NameIs(t, typeName));
                 if (definition == null)
                     throw new WorkItemTypeDeniedOrNotExistException("The work item type " + typeName + " does not exist in project " + project.Name + ".");
                 return new WorkItemType(project, Xml.Attr(definition, "name"));
@@ -39,7 +40,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
         public bool Contains(string typeName)
         {
-            return Definitions.Any(t => Xml.NameIs(t, typeName));
+            return Definitions(project.Element).Any(t => Xml.NameIs(t, typeName));
         }
 
         /// <summary>
@@ -75,7 +76,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
 
         public IEnumerator<WorkItemType> GetEnumerator()
         {
-            return Definitions.Select(t => new WorkItemType(project, Xml.Attr(t, "name"))).ToList().GetEnumerator();
+            return Definitions(project.Element).Select(t => new WorkItemType(project, Xml.Attr(t, "name"))).ToList().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -99,7 +100,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         /// <summary>The WORKITEMTYPE element in the store's document; null when the type is gone.</summary>
         internal XElement Definition
         {
-            get { return Xml.Kids(Xml.Kid(Project.Element, "WORKITEMTYPES"), "WORKITEMTYPE").FirstOrDefault(t => Xml.NameIs(t, Name)); }
+            get { return WorkItemTypeCollection.Definitions(Project.Element).FirstOrDefault(t => Xml.NameIs(t, Name)); }
         }
 
         /// <summary>
