@@ -220,7 +220,7 @@ namespace WITD
         #region CLASS INSTANCES
         private TfsUtility Utility;
         private GlobalList GlobalListManager;
-        private ImportProgress ProgressManager;
+        private ImportProgress ProgressManager = new ImportProgress(0);
 
         private Iteration IterationManager;
         private WITLinkType LinkManager;
