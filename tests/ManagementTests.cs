@@ -78,6 +78,10 @@ namespace WITSync.Tests
 
                 Assert.Null(links.GetLinkInfo(store, "System.LinkTypes.Related", out message));
                 Assert.Contains("System.LinkTypes.Related", message);
+
+                // witadmin's refusal is a failure, with its error line as the message.
+                Assert.False(links.RemoveLinkType(store, "System.LinkTypes.Related", out message));
+                Assert.Equal("The link type System.LinkTypes.Related does not exist.", message);
             }
         }
 
@@ -228,6 +232,8 @@ namespace WITSync.Tests
 
                 Assert.Equal("1,2,3", Ids(WorkItemTypeDef.GetAllWorkItems(alpha, store, "All")));
                 Assert.Equal("1,2", Ids(WorkItemTypeDef.GetAllWorkItems(alpha, store, "Bug,Task,")));
+                // The list's rows, as PopulateWorkItems builds them; item 3 is unassigned.
+                Assert.Equal(new[] { "Ann Lee", "Bo Chen", "" }, WorkItemTypeDef.GetAllWorkItems(alpha, store, "All").Select(w => new WItem(w).Assigned));
             }
         }
 

@@ -184,7 +184,6 @@ namespace WITD
                             {
                                 ObscureMainWindow(null);
                                 CreateNewLink(txtLinkRefName.Text, txtLinkForwardName.Text, txtLinkReverseName.Text, CurrentTopology, chkUpdateExisting.IsChecked.Value);
-                                IsDirty = false;
                             }
                             finally
                             {
@@ -253,11 +252,13 @@ namespace WITD
                 {
                     Sync();
                     PopulateLinkTypes(Store);
-                    // Clearing each box fires its TextChanged handler. With empty text, that
-                    // handler leaves IsDirty false.
+                    // Clearing each box fires its TextChanged handler, which sets IsDirty. It is
+                    // reset so Save reports no change until the user edits; after a failure the
+                    // form stays dirty.
                     txtLinkForwardName.Clear();
                     txtLinkRefName.Clear();
                     txtLinkReverseName.Clear();
+                    IsDirty = false;
                 }
             }
             catch (Exception exception)
@@ -511,13 +512,13 @@ namespace WITD
         }
 
         /// <summary>
-        /// Throws when no link type is selected.
+        /// Does nothing when no link type is selected.
         /// </summary>
         private void btnPreFill_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(CurrentLinkType))
             {
-                throw new ArgumentNullException("currentLinkType", "currentLinkType cannot be null or empty.");
+                return;
             }
 
             PreFill(CurrentLinkType);
@@ -540,9 +541,8 @@ namespace WITD
         }
 
         /// <summary>
-        /// The stored value is trimmed but compared with the raw text. IsDirty ends as whether this
-        /// box's trimmed text is non-empty. Emptying this box therefore clears IsDirty even if
-        /// other fields changed.
+        /// The stored value is trimmed but compared with the raw text. Any change, emptying the box
+        /// too, sets IsDirty; only load, pre-fill and a successful save clear it.
         /// </summary>
         private void txtLinkForwardName_TextChanged(object sender, TextChangedEventArgs e)
         {
@@ -550,9 +550,6 @@ namespace WITD
             {
                 this.IsDirty = true;
                 _forwardName = txtLinkForwardName.Text.Trim();
-                // Example: " a " stores "a" and sets IsDirty to true. "   " stores "" and sets
-                // IsDirty to false.
-                this.IsDirty = !string.IsNullOrEmpty(_forwardName);
             }
         }
 
@@ -562,7 +559,6 @@ namespace WITD
             {
                 this.IsDirty = true;
                 _reverseName = txtLinkReverseName.Text.Trim();
-                this.IsDirty = !string.IsNullOrEmpty(_reverseName);
             }
         }
 
@@ -572,7 +568,6 @@ namespace WITD
             {
                 this.IsDirty = true;
                 _referenceName = txtLinkRefName.Text.Trim();
-                this.IsDirty = !string.IsNullOrEmpty(_referenceName);
             }
         }
 

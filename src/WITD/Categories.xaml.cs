@@ -1010,8 +1010,17 @@ namespace WITD
                 witsToDelete = witsToDelete.Trim().TrimEnd(',');
                 if (System.Windows.MessageBox.Show("Are you sure you want to destroy these WITDs?" + Environment.NewLine + witsToDelete, "Destroy WITDs", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
-                    DestroyWITDs(witNames);
-                    PopulateWorkItemTypes();
+                    // An error from the server (the reconnect or a refill) is shown, so the lines
+                    // below still undo the three steps.
+                    try
+                    {
+                        DestroyWITDs(witNames);
+                        PopulateWorkItemTypes();
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Windows.MessageBox.Show("Error destroying WITDs: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
                 Buttons(true);
                 SetCursor(System.Windows.Input.Cursors.Arrow);
@@ -1455,10 +1464,14 @@ namespace WITD
                                             case MessageBoxResult.No:
                                                 // ExportWITD covers and uncovers the window on its
                                                 // own, so the hider is hidden when it returns
-                                                // although this loop is still running.
+                                                // although this loop is still running. It sets
+                                                // _didExport only when it wrote a file.
                                                 ExportWITD(wit.Name);
-                                                exported++;
-                                                _didExport = true;
+                                                if (_didExport)
+                                                {
+                                                    exported++;
+                                                }
+                                                _didExport = exported > 0;
                                                 break;
                                             case MessageBoxResult.Cancel:
                                                 if (System.Windows.MessageBox.Show("Cancel export of remaining WITDs?", "Cancel all?", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
@@ -1558,9 +1571,14 @@ namespace WITD
                                         switch (msgResult)
                                         {
                                             case MessageBoxResult.No:
+                                                // ExportWITD sets _didExport only when it wrote a
+                                                // file.
                                                 ExportWITD(wit.Name);
-                                                exported++;
-                                                _didExport = true;
+                                                if (_didExport)
+                                                {
+                                                    exported++;
+                                                }
+                                                _didExport = exported > 0;
                                                 break;
                                             case MessageBoxResult.Cancel:
                                                 if (System.Windows.MessageBox.Show("Cancel export of remaining WITDs?", "Cancel all?", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)

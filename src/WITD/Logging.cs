@@ -56,18 +56,23 @@ namespace WITD
 			{
 				// Buffered entries are written before closing, so anything queued after this point
 				// goes into a fresh buffer.
-				WriteLog(_results);
-				LogFile.Flush();
-				LogFile.Close();
-				LogFile = null;
-				_results.Clear();
+				// DoLog adds on pool threads, so the buffer is locked while it is written and cleared.
+				lock (_results)
+				{
+					WriteLog(_results);
+					LogFile.Flush();
+					LogFile.Close();
+					LogFile = null;
+					_results.Clear();
+				}
 			}
 		}
 
 		public void Add(string entry)
 		{
 			if (_results != null)
-				_results.Add(entry);
+				lock (_results)
+					_results.Add(entry);
 		}
 
 		StreamWriter LogFile = null;
@@ -135,14 +140,17 @@ namespace WITD
 					                                    progress.TargetCollection));
 				}
 				// An entry identical to one already buffered is dropped, so a repeated step at the
-				// same minute is logged once.
-				if (_results.Count > 0)
+				// same minute is logged once. Pool threads and CleanupLog share the buffer.
+				lock (_results)
 				{
-					if (!_results.Contains(entry))
+					if (_results.Count > 0)
+					{
+						if (!_results.Contains(entry))
+							_results.Add(entry);
+					}
+					else
 						_results.Add(entry);
 				}
-				else
-					_results.Add(entry);
 			}
 
 		}
@@ -179,6 +187,7 @@ namespace WITD
 					LogViewer viewer = new LogViewer();
 					StreamReader sr = File.OpenText(dialog.FileName);
 					viewer.txtLogContents.Text = sr.ReadToEnd();
+					sr.Close();
 					// An empty file shows a notice instead of a blank viewer.
 					if (string.IsNullOrEmpty(viewer.txtLogContents.Text))
 						viewer.txtLogContents.Text = "Log file is empty";

@@ -47,8 +47,8 @@ namespace WITD
         }
 
         /// <summary>
-        /// The collection is disposed before returning, and the returned store depends on that
-        /// connection. When noPrompt is true, no credential UI is used.
+        /// The collection stays open for the returned store, which depends on that connection; it
+        /// is disposed only when connecting fails. When noPrompt is true, no credential UI is used.
         /// </summary>
         public static WorkItemStore GetWorkItemStore(string tfsName, bool noPrompt)
         {
@@ -66,12 +66,13 @@ namespace WITD
                 WorkItemStore wistore = tfs.GetService<WorkItemStore>();
                 return wistore;
             }
-            finally
+            catch
             {
                 if (tfs != null)
                 {
                     tfs.Dispose();
                 }
+                throw;
             }
         }
 
@@ -106,7 +107,9 @@ namespace WITD
 
             WitCommand.WaitForExit();
 
-            return WitCommand.ExitCode;
+            int exitCode = WitCommand.ExitCode;
+            WitCommand.Dispose();
+            return exitCode;
        }
 
         private void ProcessError(object sendingProcess, DataReceivedEventArgs errLine)

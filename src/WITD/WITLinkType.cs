@@ -52,7 +52,12 @@ namespace WITD {
                 string arguments = "deletelinktype /collection:{0} /n:\"{1}\" /noprompt";
                 // Double quotes are stripped from the name because it is wrapped in quotes on the
                 // command line; a null name becomes an empty string instead of throwing here.
-                tfsu.RunProcess(tfsu.WitCommandName, string.Format(arguments, store.TeamProjectCollection.Uri.ToString(), (referenceName ?? "").Replace("\"", "")));
+                // A non-zero exit code from witadmin is a failure, with its error text as message.
+                if (tfsu.RunProcess(tfsu.WitCommandName, string.Format(arguments, store.TeamProjectCollection.Uri.ToString(), (referenceName ?? "").Replace("\"", ""))) != 0)
+                {
+                    message = tfsu.ErrorMessage;
+                    return false;
+                }
                 //refresh cache
                 store.RefreshCache();
                 store.SyncToCache();

@@ -803,6 +803,9 @@ namespace WITD
             // RunWorkerCompleted runs after a finished, failed or cancelled run. Cleanup resets
             // the form. The reconnect then builds a new source store, so later exports read the
             // server state this run left behind. Passing -1 leaves no source project selected.
+            // A run that failed shows its exception first.
+            if (e.Error != null)
+                MessageBox.Show("Error: " + e.Error.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             Cleanup();
             // reconnect
             Reconnect(SourceStore.Projects[SourceProjectType.Name], -1);
@@ -1203,8 +1206,6 @@ namespace WITD
                 if ((cob_wittype.SelectedItem as CheckedListItem<WorkItemType>).IsChecked == true)
                     (cob_wittype.SelectedItem as CheckedListItem<WorkItemType>).IsChecked = false;
                 else (cob_wittype.SelectedItem as CheckedListItem<WorkItemType>).IsChecked = true;
-
-                btnSelectAllNone_Click(sender, e);
             }
 
             ExecutionEnable(SourceSelected() && TargetsSelected());
@@ -1476,8 +1477,11 @@ namespace WITD
                 try
                 {
                     ProgressUpdate(progress, "Destroying work item type...", null, null, wit, null, false);
-                    DestroyWITD(targetUri, projectName, wit, progress);
-                    ProgressUpdate(progress, "Successfully destroyed work item type...", null, null, wit, null, true);
+                    // A failure is logged by DestroyWITD; the step is counted either way.
+                    if (DestroyWITD(targetUri, projectName, wit, progress))
+                        ProgressUpdate(progress, "Successfully destroyed work item type...", null, null, wit, null, true);
+                    else
+                        progress.Inc();
                 }
                 catch (Exception ex)
                 {
@@ -1570,7 +1574,7 @@ namespace WITD
         /// <param name="uri"></param>
         /// <param name="projectName"></param>
         /// <param name="witName"></param>
-        private void DestroyWITD(string uri, string projectName, string witName, ImportProgress progress)
+        private bool DestroyWITD(string uri, string projectName, string witName, ImportProgress progress)
         {
             try
             {
@@ -1588,13 +1592,19 @@ namespace WITD
                                                  projectName.Replace("\"", "\\\""), witName.Replace("\"", "\\\""));
                 // Quotes inside the project and type names are escaped with a backslash, so each
                 // name stays one quoted argument. /noprompt keeps witadmin from asking for
-                // confirmation. Exceptions from the lookup or the process are logged here and not
-                // rethrown.
-                Utility.RunProcess(Utility.WitCommandName, arguments);
+                // confirmation. A non-zero exit code and exceptions from the lookup or the process
+                // are logged here and not rethrown; the result says whether the type was destroyed.
+                if (Utility.RunProcess(Utility.WitCommandName, arguments) != 0)
+                {
+                    ProgressUpdate(progress, "Error destroying " + witName + " in project " + projectName + ": " + Utility.ErrorMessage, null, projectName, witName, null, false, true);
+                    return false;
+                }
+                return true;
             }
             catch (Exception ex)
             {
                 ProgressUpdate(progress, "Error destroying " + witName + " in project " + projectName + ": " + ex.Message, null, projectName, witName, ex, false, true);
+                return false;
             }
         }
 

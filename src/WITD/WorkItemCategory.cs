@@ -325,7 +325,7 @@ namespace WITD
             if (success)
             {
                 project.Categories.Import((XmlElement)xml.DocumentElement);
-                Sync();
+                Sync(project);
             }
 
             return success;
@@ -459,7 +459,7 @@ namespace WITD
             {
                 project.Categories.Import((XmlElement)xml.DocumentElement);
                 //Want to sync immediately if one category is removed.
-                Sync();
+                Sync(project);
             }
 
             return success;

@@ -92,8 +92,7 @@ namespace WITD
         //A work item cannot be renamed, so we need to change by copying the old work item then deleting the source WIT
         public static List<WorkItem> GetWorkItemsByType(Project sourceProject, WorkItemStore sourceStore, string witTypeName)
         {
-            // Returns one work item per link row from a link query, so the same item can appear
-            // more than once if several links point to it.
+            // Returns each work item of the type in the project, from a flat work item query.
             if (sourceProject == null)
             {
                 throw new ArgumentNullException("sourceProject", "sourceProject cannot be null.");
@@ -116,18 +115,16 @@ namespace WITD
             // Single quotes are doubled so a name containing an apostrophe stays inside the WIQL
             // string literal.
             wiqlComponent = String.Format(@"SELECT [System.Id], [System.WorkItemType], [System.Title], [System.AssignedTo], [System.State] 
-                          FROM WorkItems WHERE ([System.TeamProject] = '{0}' AND [Source].[System.WorkItemType] = '{1}')", sourceProject.Name.Replace("'", "''"), witTypeName.Replace("'", "''"));
+                          FROM WorkItems WHERE ([System.TeamProject] = '{0}' AND [System.WorkItemType] = '{1}')", sourceProject.Name.Replace("'", "''"), witTypeName.Replace("'", "''"));
 
             Query wiQuery = new Query(sourceStore, wiqlComponent);
 
-            WorkItemLinkInfo[] wiLinkInfo = wiQuery.RunLinkQuery();
+            WorkItemCollection wiCollection = wiQuery.RunQuery();
             List<WorkItem> workItems = new List<WorkItem>();
 
-            foreach (WorkItemLinkInfo wi in wiLinkInfo)
+            foreach (WorkItem wi in wiCollection)
             {
-                // Each item is fetched separately from the store, so this makes one server call
-                // per link row.
-                workItems.Add(sourceStore.GetWorkItem(wi.TargetId));
+                workItems.Add(wi);
             }
 
             return workItems;

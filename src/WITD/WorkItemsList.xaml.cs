@@ -142,6 +142,9 @@ namespace WITD
 		
 		void ProgressWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
+			// A step that threw in DoWork (the sync, for one) is shown here.
+			if (e.Error != null)
+				MessageBox.Show("Error: " + e.Error.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 			dgWorkItems.ItemsSource = WorkItems;
 			lblWICount.Content = "Work item count: " + dgWorkItems.Items.Count.ToString();
 			
@@ -272,12 +275,9 @@ namespace WITD
 				this.Cursor = Cursors.Wait;
 
 				SetWorkerForDestroy();
+				// RunWorkerAsync returns at once; the buttons stay disabled until RunWorkerCompleted,
+				// so no other click replaces the worker while the confirmation is open.
 				DestroySelectedWorkItems();
-				
-				// RunWorkerAsync returns at once, so these lines run while the destroy is still in
-				// progress; the progress handler disables the buttons again.
-				this.Cursor = Cursors.Arrow;
-				Buttons(true);
 			}
 		}
 		
@@ -455,8 +455,8 @@ namespace WITD
 			_state = wi.State;
 			_lastUpdate = wi.ChangedDate.ToShortDateString() + " " + wi.ChangedDate.ToShortTimeString();
 			_workItemType = wi.Type.Name;
-			// Value.ToString() fails when the field has no value.
-			_assignedTo = wi.Fields["Assigned To"].Value.ToString();
+			// An unassigned item has no value here, which Convert.ToString reads as "".
+			_assignedTo = Convert.ToString(wi.Fields["Assigned To"].Value);
 
 		}
 

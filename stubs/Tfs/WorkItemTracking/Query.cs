@@ -1,7 +1,7 @@
 // Stand-in for the TFS client API (Microsoft.TeamFoundation.WorkItemTracking.Client): running WIQL
 // against the work items of the current collection file. Supported WIQL: SELECT ... FROM WorkItems
-// WHERE conditions [field] = 'v' and [field] IN ('a', 'b') joined by AND, with parentheses and an
-// optional [Source]. prefix, then ORDER BY (results come in id order).
+// WHERE conditions [field] = 'v' and [field] IN ('a', 'b') joined by AND, with parentheses, then
+// ORDER BY (results come in id order).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -39,12 +39,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             return new WorkItemCollection(Run());
         }
 
-        /// <summary>A flat query: one top-level row per work item.</summary>
-        public WorkItemLinkInfo[] RunLinkQuery()
-        {
-            return Run().Select(w => new WorkItemLinkInfo(w.Id)).ToArray();
-        }
-
         private List<WorkItem> Run()
         {
             List<WorkItem> items = new List<WorkItem>();
@@ -69,11 +63,6 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                     continue;
                 }
                 string field = tokens[position - 1];
-                if ((Xml.Same(field, "[Source]") || Xml.Same(field, "[Target]")) && position < tokens.Count && tokens[position] == ".")
-                {
-                    position++;
-                    field = Next();
-                }
                 if (!field.StartsWith("["))
                     throw Unsupported();
                 List<string> values = new List<string>();
@@ -183,15 +172,5 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
         internal WorkItemCollection(List<WorkItem> items) : base(items)
         {
         }
-    }
-
-    public struct WorkItemLinkInfo
-    {
-        internal WorkItemLinkInfo(int targetId) : this()
-        {
-            TargetId = targetId;
-        }
-
-        public int TargetId { get; private set; }
     }
 }

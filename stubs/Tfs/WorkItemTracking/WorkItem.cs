@@ -217,7 +217,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 return int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out number) ? (object)number : null;
             if (Xml.Same(type, "DateTime"))
                 return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out date) ? (object)date : null;
-            return text;
+            return text.Length == 0 ? null : text;
         }
 
         private string Get(string refname)
@@ -258,7 +258,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             get { return refname; }
         }
 
-        /// <summary>An unset String field reads "".</summary>
+        /// <summary>An unset field reads null.</summary>
         public object Value
         {
             get { return item.Value(refname, type); }
