@@ -25,8 +25,6 @@ namespace WITD
     /// <summary>
     /// Interaction logic for Window1.xaml
     /// </summary>
-
-    //  MainWindow --> WITSyncForm.xaml.cs
     public partial class Window1 : System.Windows.Window
     {
 
@@ -1161,11 +1159,11 @@ namespace WITD
 
                 // The process template name comes from the "templateName" property. When that
                 // property is absent, the box is left empty.
-                string result1 = (from ProjectProperty pt in props
-                                  where pt.Name == "templateName"
-                                  select pt.Value).FirstOrDefault();
+                string templateName = (from ProjectProperty pt in props
+                                       where pt.Name == "templateName"
+                                       select pt.Value).FirstOrDefault();
 
-                lblSourceProcesstemplate.Text = result1;
+                lblSourceProcesstemplate.Text = templateName;
                 #endregion
 
                 txtSourceProject.Text = SourceProjectType.Name;
@@ -1229,7 +1227,7 @@ namespace WITD
                         // Export(true) embeds the definitions of the global lists the type uses
                         // into its XML. All definitions are exported here, on the UI thread,
                         // before the worker starts.
-                        XmlDocument WITD = SourceStore.Projects[SourceProjectType.Name].WorkItemTypes[listItem.Item.Name].Export(@global.IsChecked.Value);
+                        XmlDocument WITD = SourceStore.Projects[SourceProjectType.Name].WorkItemTypes[listItem.Item.Name].Export(chkIncludeGlobalLists.IsChecked.Value);
                         ImportableWIT witport = new ImportableWIT(listItem.Item.Name, WITD);
                         WITsToExport.Add(witport);
                     }
@@ -1282,7 +1280,7 @@ namespace WITD
                 NumberOfOperations = (WITsToExport.Count * TargetProjectsArray.Count) + WITDsToDestroy;
             }
             GlobalListCopyOptions GlobalList = new GlobalListCopyOptions();
-            GlobalList.IncludeGlobalList = (bool)@global.IsChecked;
+            GlobalList.IncludeGlobalList = (bool)chkIncludeGlobalLists.IsChecked;
 
             if ((chkValidateOnly.IsChecked == false) && (GlobalList.IncludeGlobalList))
             {
@@ -1802,16 +1800,16 @@ namespace WITD
         {
             // Global lists and link types belong to a collection. Within a single collection their
             // options are therefore disabled and unchecked.
-            @global.IsEnabled = collectionsDifferent;
-            rbAddMissingGlobalLists.IsEnabled = @global.IsEnabled;
-            rbOverwriteAllGlobalLists.IsEnabled = @global.IsEnabled;
-            rbAddToWITDOnly.IsEnabled = @global.IsEnabled;
+            chkIncludeGlobalLists.IsEnabled = collectionsDifferent;
+            rbAddMissingGlobalLists.IsEnabled = chkIncludeGlobalLists.IsEnabled;
+            rbOverwriteAllGlobalLists.IsEnabled = chkIncludeGlobalLists.IsEnabled;
+            rbAddToWITDOnly.IsEnabled = chkIncludeGlobalLists.IsEnabled;
 
-            if (@global.IsEnabled == false)
+            if (chkIncludeGlobalLists.IsEnabled == false)
             {
-                @global.IsChecked = collectionsDifferent;
-                rbAddMissingGlobalLists.IsChecked = @global.IsEnabled;
-                rbOverwriteAllGlobalLists.IsChecked = @global.IsEnabled;
+                chkIncludeGlobalLists.IsChecked = collectionsDifferent;
+                rbAddMissingGlobalLists.IsChecked = chkIncludeGlobalLists.IsEnabled;
+                rbOverwriteAllGlobalLists.IsChecked = chkIncludeGlobalLists.IsEnabled;
             }
 
             chkIncludeLinks.IsEnabled = collectionsDifferent;
@@ -2554,13 +2552,13 @@ namespace WITD
 
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void global_Click(object sender, RoutedEventArgs e)
+        private void chkIncludeGlobalLists_Click(object sender, RoutedEventArgs e)
         {
-            gbGlobalList.IsEnabled = (bool)@global.IsChecked;
-            rbAddMissingGlobalLists.IsEnabled = (bool)@global.IsChecked;
-            rbOverwriteAllGlobalLists.IsEnabled = (bool)@global.IsChecked;
-            rbAddToWITDOnly.IsEnabled = (bool)@global.IsChecked;
-            if ((bool)@global.IsChecked)
+            gbGlobalList.IsEnabled = (bool)chkIncludeGlobalLists.IsChecked;
+            rbAddMissingGlobalLists.IsEnabled = (bool)chkIncludeGlobalLists.IsChecked;
+            rbOverwriteAllGlobalLists.IsEnabled = (bool)chkIncludeGlobalLists.IsChecked;
+            rbAddToWITDOnly.IsEnabled = (bool)chkIncludeGlobalLists.IsChecked;
+            if ((bool)chkIncludeGlobalLists.IsChecked)
             {
                 rbAddMissingGlobalLists.IsChecked = true;
             }
