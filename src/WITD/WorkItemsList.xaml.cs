@@ -159,8 +159,7 @@ namespace WITD
 		
 		void ProgressWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
 		{
-			string StatusString = e.UserState as string;
-			lblStatus.Text = StatusString;
+			lblStatus.Text = e.UserState as string;
 			// Every progress report disables the buttons; they come back only in
 			// RunWorkerCompleted.
 			Buttons(false);
@@ -288,7 +287,7 @@ namespace WITD
 		
 		private void WorkItems_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			lblSelectedCout.Content = dgWorkItems.SelectedItems.Count.ToString() + " selected work items";
+			lblSelectedCount.Content = dgWorkItems.SelectedItems.Count.ToString() + " selected work items";
 		}
 		
 		private void Buttons(bool enable)
