@@ -96,7 +96,7 @@ namespace WITD
             
             try
             {
-                targetProject.Categories.Import((XmlElement)sourceProject.Categories.Export().DocumentElement);
+                targetProject.Categories.Import(sourceProject.Categories.Export().DocumentElement);
             }
             catch(Exception ex)
             {
@@ -162,15 +162,13 @@ namespace WITD
 
                 XmlNode catNode = xd.CreateNode(XmlNodeType.Element, CategoryTag, "");
                 
-                // "refname" holds the reference name and "name" holds the friendly name, despite
-                // the local variable names.
-                XmlAttribute catNameAttribute = xd.CreateAttribute("refname");
-                catNameAttribute.Value = referenceName;
-                catNode.Attributes.Append(catNameAttribute);
-
-                XmlAttribute catRefNameAttribute = xd.CreateAttribute("name");
-                catRefNameAttribute.Value = friendlyName;
+                XmlAttribute catRefNameAttribute = xd.CreateAttribute("refname");
+                catRefNameAttribute.Value = referenceName;
                 catNode.Attributes.Append(catRefNameAttribute);
+
+                XmlAttribute catNameAttribute = xd.CreateAttribute("name");
+                catNameAttribute.Value = friendlyName;
+                catNode.Attributes.Append(catNameAttribute);
 
                 //Append default WIT to category
                 XmlNode defaultNode = xd.CreateNode(XmlNodeType.Element, DefaultWITTag, "");
@@ -183,7 +181,7 @@ namespace WITD
 
                 outerNode.AppendChild(catNode);
 
-                CurrentProject.Categories.Import((XmlElement)xd.DocumentElement);
+                CurrentProject.Categories.Import(xd.DocumentElement);
                 // Refreshes the store cache so that later reads of Categories show the import.
                 Sync();
             }
@@ -271,7 +269,7 @@ namespace WITD
 
                 catRoot.RemoveAll();
 
-                project.Categories.Import((XmlElement)catRoot.OwnerDocument.DocumentElement);
+                project.Categories.Import(catRoot.OwnerDocument.DocumentElement);
             }
             catch (Exception ex)
             {
@@ -295,7 +293,6 @@ namespace WITD
                 throw new ArgumentNullException("category", "category cannot be null.");
             }
 
-            XmlNode parentNode;
             bool success = true;
 
             message = string.Empty;
@@ -310,8 +307,7 @@ namespace WITD
                 {
                     if (node.Attributes["name"].Value == categoryName)
                     {                        
-                        parentNode = node.ParentNode;
-                        parentNode = parentNode.RemoveChild(node);
+                        node.ParentNode.RemoveChild(node);
                         break;
                     }
                 }
@@ -324,7 +320,7 @@ namespace WITD
 
             if (success)
             {
-                project.Categories.Import((XmlElement)xml.DocumentElement);
+                project.Categories.Import(xml.DocumentElement);
                 Sync(project);
             }
 
@@ -457,7 +453,7 @@ namespace WITD
             // synced.
             if (success)
             {
-                project.Categories.Import((XmlElement)xml.DocumentElement);
+                project.Categories.Import(xml.DocumentElement);
                 //Want to sync immediately if one category is removed.
                 Sync(project);
             }
@@ -555,7 +551,7 @@ namespace WITD
 
             if (success)
             {
-                CurrentProject.Categories.Import((XmlElement)xmlRoot);
+                CurrentProject.Categories.Import(xmlRoot);
                 Sync();
             }
 
@@ -603,7 +599,7 @@ namespace WITD
                         {
                             XmlNode newWitNode = CreateWITNode(witName, catDoc);
                             node.AppendChild(newWitNode);
-                            CurrentProject.Categories.Import((XmlElement)catDoc.DocumentElement);
+                            CurrentProject.Categories.Import(catDoc.DocumentElement);
                             break;
                         }
                     } //foreach
@@ -643,8 +639,8 @@ namespace WITD
             Category category = CurrentProject.Categories[categoryName];
 
             XmlDocument catDoc = CurrentProject.Categories.Export();
-            XmlNodeList nodites = catDoc.DocumentElement.ChildNodes;
-            foreach (XmlNode node in nodites)
+            XmlNodeList nodes = catDoc.DocumentElement.ChildNodes;
+            foreach (XmlNode node in nodes)
             {
                 if ((node.Attributes["name"].Value == categoryName))
                 {
@@ -683,7 +679,7 @@ namespace WITD
 
             if (success)
             {
-                CurrentProject.Categories.Import((XmlElement)catDoc.DocumentElement);
+                CurrentProject.Categories.Import(catDoc.DocumentElement);
             }
 
             return result;
@@ -693,15 +689,15 @@ namespace WITD
         /// Returns null when no document is given. Nodes must come from the same document they are
         /// appended to.
         /// </summary>
-        private XmlNode CreateWITNode(string nodeName, XmlDocument parentNode)
+        private XmlNode CreateWITNode(string witName, XmlDocument document)
         {
             XmlNode newWitNode = null;
 
-            if (parentNode != null)
+            if (document != null)
             {
-                newWitNode = parentNode.CreateNode(XmlNodeType.Element, WITTag, "");
-                XmlAttribute nameAttribute = parentNode.CreateAttribute("name");
-                nameAttribute.Value = nodeName;
+                newWitNode = document.CreateNode(XmlNodeType.Element, WITTag, "");
+                XmlAttribute nameAttribute = document.CreateAttribute("name");
+                nameAttribute.Value = witName;
                 newWitNode.Attributes.Append(nameAttribute);
             }
 
