@@ -63,8 +63,7 @@ namespace WITD
                 // A name that is not a full URI is turned into one for the configured collection.
                 tfs = new TfsTeamProjectCollection(TfsTeamProjectCollection.GetFullyQualifiedUriForName(tfsName), cred);
                 tfs.EnsureAuthenticated();
-                WorkItemStore wistore = tfs.GetService<WorkItemStore>();
-                return wistore;
+                return tfs.GetService<WorkItemStore>();
             }
             catch
             {

@@ -44,7 +44,6 @@ namespace WITD {
         //remove link type
         public bool RemoveLinkType(WorkItemStore store, string referenceName, out string message)
         {
-            XmlDocument doc = new XmlDocument();
             message = "";
             try
             {
@@ -80,7 +79,7 @@ namespace WITD {
         //Update LinkTypes
         public bool UpdateLinkTypes(WorkItemStore sourceStore, WorkItemStore targetStore, out string message)
         {
-            bool flag = true;
+            bool success = true;
             message = "";
 
             //Retrieve list of links
@@ -97,11 +96,11 @@ namespace WITD {
                 }
                 catch (Exception ex)
                 {
-                    flag = false;
+                    success = false;
                     message = message + ex.Message + Environment.NewLine;
                 }
             }
-            return flag;
+            return success;
         }
 
         //Add link type
@@ -117,8 +116,7 @@ namespace WITD {
                 // Values are inserted into the XML unescaped, so a quote, ampersand or angle
                 // bracket in any argument makes LoadXml throw and the method returns false with
                 // that message.
-                string innerXml = string.Format(@"<?xml version=""1.0"" encoding=""utf-8"" ?><LinkTypes><LinkType ReferenceName=""{0}"" ForwardName=""{1}"" ReverseName=""{2}"" Topology=""{3}"" /></LinkTypes>",
-                    referenceName, forwardName, reverseName, topology);
+                string innerXml = string.Format(LinkXmlheader + LinkDef, referenceName, forwardName, reverseName, topology);
                 // Parsing happens before any server change, so malformed input fails without
                 // deleting an existing link type.
                 doc.LoadXml(innerXml);
@@ -158,7 +156,7 @@ namespace WITD {
         //compare link types
         public bool LinkTypesDifferent(WorkItemStore source, WorkItemStore target)
         {
-            bool flag = false; //set to false
+            bool different = false;
 
             //if both source and target are same dont do a comparison
             if (source.TeamProjectCollection.Name == target.TeamProjectCollection.Name)
@@ -179,7 +177,7 @@ namespace WITD {
                 // or topology differs still counts as equal.
                 if (!target.WorkItemLinkTypes.Contains(link.ReferenceName))
                 {
-                    flag = true;
+                    different = true;
                     break; //no need to go further
                 }
 
@@ -191,13 +189,13 @@ namespace WITD {
             {
                 if (!source.WorkItemLinkTypes.Contains(link.ReferenceName))
                 {
-                    flag = true;
+                    different = true;
                     break; //no need to go further
                 }
 
             }
 
-            return flag;
+            return different;
         }
 
     }

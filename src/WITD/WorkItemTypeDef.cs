@@ -237,12 +237,9 @@ namespace WITD
             WorkItemCollection customWIs = customQuery.RunQuery();
 
             WorkItem twi;
-            WorkItem swi;
 
-            foreach (WorkItem wi in customWIs)
+            foreach (WorkItem swi in customWIs)
             {
-                swi = wi;
-
                 if (WitInList(wits, swi.Type.Name))
                 {
                     //First check if the WIT to copy exists as an imported WIT; this is so it will not error on the target items
@@ -329,11 +326,11 @@ namespace WITD
                 // Embedded double quotes are escaped so each name stays one quoted argument for
                 // witadmin.
                 string arguments = string.Format("renamewitd /collection:{0} /p:\"{1}\" /n:\"{2}\" /new:\"{3}\" /noprompt", uri, projectName.Replace("\"", "\\\""), currentName.Replace("\"", "\\\""), newName.Replace("\"", "\\\""));
-                int ireturn = Utility.RunProcess(Utility.WitCommandName, arguments);
+                int exitCode = Utility.RunProcess(Utility.WitCommandName, arguments);
 
                 // A non-zero exit code from witadmin is treated as failure, and its error text is
                 // returned to the caller.
-                if (ireturn != 0)
+                if (exitCode != 0)
                 {
                     message = Utility.ErrorMessage;
                 }
@@ -368,12 +365,12 @@ namespace WITD
 
             try
             {
-                int ireturn;
+                int exitCode;
                 string arguments = string.Format("destroywitd /collection:{0} /p:\"{1}\" /n:\"{2}\" /noprompt", uri, projectName.Replace("\"", "\\\""), witName.Replace("\"", "\\\""));
 
-                ireturn = Utility.RunProcess(Utility.WitCommandName, arguments);
+                exitCode = Utility.RunProcess(Utility.WitCommandName, arguments);
 
-                if (ireturn != 0)
+                if (exitCode != 0)
                 {
                     // Failure here points the user at categories, since a type that is the default
                     // in a category cannot be destroyed.
