@@ -138,7 +138,6 @@ namespace WITD
                             }
                             else
                             {
-                                subTreeItem.Header = subTreeItem.Header;
                                 subTreeItem.Tag = "WIT";
                                 subTreeItem.Foreground = System.Windows.Media.Brushes.Black;
                                 subTreeItem.FontWeight = FontWeights.Normal;
@@ -207,7 +206,6 @@ namespace WITD
                             }
                             else
                             {
-                                subTreeItem.Header = subTreeItem.Header;
                                 subTreeItem.Tag = "WIT";
                                 subTreeItem.Foreground = System.Windows.Media.Brushes.Black;
                                 subTreeItem.FontWeight = FontWeights.Normal;
@@ -342,11 +340,11 @@ namespace WITD
             if (tvCategories.SelectedItem != null)
             {
                 TreeViewItem category = tvCategories.SelectedItem as TreeViewItem;
-                if ((string)(tvCategories.SelectedItem as TreeViewItem).Tag == "CAT")
+                if ((string)category.Tag == "CAT")
                 {
                     CategorySelected = true;
                     DefaultWITSelected = false;
-                    SelectedCategory = (tvCategories.SelectedItem as TreeViewItem).Header.ToString();
+                    SelectedCategory = category.Header.ToString();
                     this.txtRefNameForSelectedCat.Text = GetRefName(SelectedCategory);
                 }
                 else
@@ -355,7 +353,7 @@ namespace WITD
                     // cleared again below.
                     SelectedCategory = GetCategoryForSelectedWIT(category.Header.ToString(), GetIndexOfSelectedWIT(category.Header.ToString()));
                     this.txtRefNameForSelectedCat.Text = GetRefName(SelectedCategory);
-                    if ((string)(tvCategories.SelectedItem as TreeViewItem).Tag == "DEF")
+                    if ((string)category.Tag == "DEF")
                     {
                         CategorySelected = false;
                         DefaultWITSelected = true;
@@ -383,7 +381,6 @@ namespace WITD
         private int GetIndexOfSelectedWIT(string wit)
         {
             //this method does not require a selected project
-            int result = -1;
             // The index follows the view order of tvCategories.Items, which is the sorted order.
             // GetCategoryForSelectedWIT indexes the same collection, so the two stay in step.
             for (int i = 0; i < tvCategories.Items.Count; i++)
@@ -394,12 +391,11 @@ namespace WITD
                     TreeViewItem witem = category.Items[j] as TreeViewItem;
                     if (NormalizeName(witem.Header.ToString()) == NormalizeName(wit) && witem.IsSelected)
                     {
-                        result = i;
-                        return result;
+                        return i;
                     }
                 }
             }
-            return result;
+            return -1;
         }
 
         private string GetCategoryForSelectedWIT(string wit, int location)
@@ -1255,10 +1251,9 @@ namespace WITD
                     {
                         SetCursor(System.Windows.Input.Cursors.Wait);
                         Buttons(false);
-                        XmlDocument xmlDoc = new XmlDocument();
                         // The Include global lists box decides whether global lists go into the
                         // exported definition.
-                        xmlDoc = CurrentProject.WorkItemTypes[witName].Export(chkIncludeGlobalLists.IsChecked.Value);
+                        XmlDocument xmlDoc = CurrentProject.WorkItemTypes[witName].Export(chkIncludeGlobalLists.IsChecked.Value);
                         xmlDoc.Save(dlg.FileName);
                         _didExport = true;
                     }
@@ -1397,9 +1392,8 @@ namespace WITD
                     {
                         SetCursor(System.Windows.Input.Cursors.Wait);
                         Buttons(false);
-                        XmlDocument xmlDoc = new XmlDocument();
                         // All categories of the project are written as one document.
-                        xmlDoc = CurrentProject.Categories.Export();
+                        XmlDocument xmlDoc = CurrentProject.Categories.Export();
                         xmlDoc.Save(dlg.FileName);
                         _didExport = true;
                     }
@@ -1449,7 +1443,6 @@ namespace WITD
                         XmlDocument xmlDoc;
                         foreach (WorkItemType wit in wits)
                         {
-                            xmlDoc = new XmlDocument();
                             xmlDoc = wit.Export(chkIncludeGlobalLists.IsChecked.Value);
                             filename = System.IO.Path.Combine(dlg.SelectedPath, wit.Name + ".xml");
                             if (File.Exists(filename))
@@ -1558,7 +1551,6 @@ namespace WITD
                         XmlDocument xmlDoc;
                         foreach (WorkItemType wit in wits)
                         {
-                            xmlDoc = new XmlDocument();
                             xmlDoc = wit.Export(chkIncludeGlobalLists.IsChecked.Value);
                             filename = System.IO.Path.Combine(dlg.SelectedPath, wit.Name + ".xml");
                             if (File.Exists(filename))
