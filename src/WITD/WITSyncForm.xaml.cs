@@ -962,7 +962,6 @@ namespace WITD
             string projName = "";
             string procName;
             int state = 0;
-            props = null;
 
             // Clears the cached project info, so the properties reflect the server's current
             // state.
@@ -1169,7 +1168,7 @@ namespace WITD
                 txtSourceProject.Text = SourceProjectType.Name;
 
                 cob_wittype.Focus();
-                foreach (WorkItemType wit in (cob_projects.SelectedItem as ProjectType).WitTypeCollection)
+                foreach (WorkItemType wit in SourceProjectType.WitTypeCollection)
                 {
                     // Every type of a newly chosen source project starts checked. This matches the
                     // counter set below and the "Deselect" caption.
@@ -2230,7 +2229,7 @@ namespace WITD
         /// <param name="queries"></param>
         private void DeleteQuery(string queryName, QueryHierarchy queries)
         {
-            QueryItem query = ((QueryFolder)queries).Find(queryName);
+            QueryItem query = queries.Find(queryName);
             if (query != null) query.Delete();
         }
 
@@ -2249,7 +2248,7 @@ namespace WITD
             QueryFolder folder = HierarchySource;
 
             String parentPath = String.Empty;
-            QueryItem targetFolder = ((QueryFolder)HierarchySource).Find(Folder);
+            QueryItem targetFolder = HierarchySource.Find(Folder);
 
             // If the folder is missing, or the item is not a folder, an error is reported and the
             // count is zero.
@@ -2315,7 +2314,7 @@ namespace WITD
 
             QueryFolder folder = HierarchySource;
             String parentPath = String.Empty;
-            QueryItem targetFolder = ((QueryFolder)HierarchySource).Find(Folder);
+            QueryItem targetFolder = HierarchySource.Find(Folder);
 
             // If the folder is missing, or the item of that name is not a folder, an error is
             // logged and nothing is copied.
@@ -2383,12 +2382,12 @@ namespace WITD
                     {
                         currentPath = currentPath.Substring(sourceProject.Name.ToUpper().Length + 1);
                     }
-                    QueryItem childFolder = ((QueryFolder)QueryImporter).Find(currentPath);
+                    QueryItem childFolder = QueryImporter.Find(currentPath);
                     if (childFolder == null)
                     {
                         // Folders are created and saved before the recursion, so queries below
                         // them find their parent on the target.
-                        childFolder = ((QueryFolder)QueryImporter).CreateFolder(currentPath);
+                        childFolder = QueryImporter.CreateFolder(currentPath);
                         QueryImporter.Save();   // commit
                     }
                     // parentPath grows by one segment per level, for example "Bugs/" and then
@@ -2432,10 +2431,10 @@ namespace WITD
                 string justFolderName = targetFolder.Substring(index + 1);
 
                 // Create a folder in the target project for the query definition to live in
-                QueryFolder folder = ((QueryFolder)QueryImporter).CreateFolder(parentFolder);
+                QueryFolder folder = QueryImporter.CreateFolder(parentFolder);
 
                 // And find the query object in the folder...
-                query = ((QueryFolder)folder).Find(justFolderName);
+                query = folder.Find(justFolderName);
 
                 // If we didn't find the query...
                 if (query == null)
