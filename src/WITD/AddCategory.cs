@@ -47,19 +47,19 @@ namespace WITD
         {
             if (string.IsNullOrEmpty(txtRefName.Text))
             {
-                MessageBox.Show("Error: The reference name value is invalid.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Error: The reference name value is invalid.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
             if (string.IsNullOrEmpty(txtName.Text))
             {
-                MessageBox.Show("Error: The name value is invalid.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Error: The name value is invalid.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
             if (cboDefaultWIT.SelectedItem == null)
             {
-                MessageBox.Show("Error: The default WITD is not selected.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Error: The default WITD is not selected.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
@@ -74,7 +74,7 @@ namespace WITD
             }
             else
             {
-                MessageBox.Show(string.IsNullOrEmpty(message) ? "The category could not be created." : message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(string.IsNullOrEmpty(message) ? "The category could not be created." : message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -192,25 +192,25 @@ namespace WITD
                         }
                         else
                         {
-                            MessageBox.Show("Error: The topology is not selected.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                            MessageBox.Show("Error: The topology is not selected.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                             return;
                         }
                     }
                     else
                     {
-                        MessageBox.Show("Error: The reverse name value is invalid.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                        MessageBox.Show("Error: The reverse name value is invalid.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
                 }
                 else
                 {
-                    MessageBox.Show("Error: The forward name value is invalid.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    MessageBox.Show("Error: The forward name value is invalid.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
             }
             else
             {
-                MessageBox.Show("Error: The reference name value is invalid.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Error: The reference name value is invalid.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -221,7 +221,7 @@ namespace WITD
         {
             if (IsDirty == false)
             {
-                MessageBox.Show("Data about this link type has not changed.", "Information", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show("Data about this link type has not changed.", "Information", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
@@ -263,7 +263,7 @@ namespace WITD
             }
             catch (Exception exception)
             {
-                MessageBox.Show("Error: " + exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Error: " + exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -331,7 +331,7 @@ namespace WITD
             catch (Exception exception)
             {
                 isSuccess = false;
-                MessageBox.Show("Error: " + exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Error: " + exception.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -392,11 +392,11 @@ namespace WITD
         {
             if (!string.IsNullOrEmpty(message))
             {
-                MessageBox.Show(message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             else
             {
-                MessageBox.Show("Error in " + caller + ".", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Error in " + caller + ".", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -421,7 +421,7 @@ namespace WITD
                     "Reference name:      " + link.ReferenceName + System.Environment.NewLine +
                     "Forward name:          " + link.ForwardEnd.Name + System.Environment.NewLine +
                     "Reverse name:          " + link.ReverseEnd.Name + System.Environment.NewLine +
-                    "Topology:                  " + link.LinkTopology.ToString(), "Link type info:    " + CurrentLinkType, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    "Topology:                  " + link.LinkTopology.ToString(), "Link type info:    " + CurrentLinkType, MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else
             {
@@ -442,7 +442,7 @@ namespace WITD
             // Dropped from topmost so the overlay and any child window can sit above this window.
             this.Topmost = false;
             toolWindow = newWindow;
-            if ((newWindow != null))
+            if (newWindow != null)
             {
                 newWindow.Topmost = true;
             }

@@ -111,7 +111,7 @@ namespace WITD
 			// This dialog opens from the worker thread, since DoWork runs off the UI thread.
 			if (MessageBox.Show("Are you certain you want to permanently destroy the selected work items? " + Environment.NewLine 
 			                    + "You will not be able to recover them or stop the destruction after it starts.",
-			                    "Destroy Work Items", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
+			                    "Destroy Work Items", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
 			{
 				// clean up the id array
 				for (int i = 0; i < itemIds.Count; i++)
