@@ -51,9 +51,9 @@ namespace WITD
         {
             ArrayList witNames = CatManager.GetAvailableWITsForCategory(SelectedCategoryName, witNameToExclude);
             
-            foreach (string wits in witNames)
+            foreach (string witName in witNames)
             {
-                lstWITDs.Items.Add(wits);
+                lstWITDs.Items.Add(witName);
             }
         }
 

@@ -8,7 +8,7 @@ namespace WITD
         string _currentName;
         string _newName;
 
-        public string Currentname
+        public string CurrentName
         {
             get { return _currentName; }
         }
