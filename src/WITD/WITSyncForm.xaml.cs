@@ -1378,7 +1378,7 @@ namespace WITD
             // from this object and from the WITsToExport list instead of touching controls.
             CustomWork Data = new CustomWork((bool)chkIncludeCategories.IsChecked,
                                             (bool)chkIncludeLinks.IsChecked,
-                                            (bool)chklLog.IsChecked,
+                                            (bool)chkLog.IsChecked,
                                             Queries, Iterations, WITDs, GlobalList,
                                             SourceProjectType.Name, TargetProjectsArray, WITsToExport,
                                             SourceStore, TargetStore,
@@ -1627,7 +1627,7 @@ namespace WITD
             lblStatus.Visibility = System.Windows.Visibility.Visible;
             #endregion
 
-            if (chklLog.IsChecked == true) Logger.CreateLogFile();
+            if (chkLog.IsChecked == true) Logger.CreateLogFile();
         }
 
 
